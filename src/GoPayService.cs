@@ -6,7 +6,7 @@ using System.Web.Mvc;
 using EvvoLio.Models.Contents;
 using Elvavex.Helpers;
 using Elvavex.Services;
-using Kooboo.CMS.Common.Runtime.Dependency;
+using System.Web;
 using GoPay;
 using GoPay.Model.Payment;
 using GoPay.Model;
